@@ -203,28 +203,22 @@ namespace GarmeLio
             tsil_cvt_shmem_log_it(array);
         }
 
-        /// <summary>
-        /// This sends the text through the same native entry point as log_it.
-        /// </summary>
         public static void log_error(
             string _text
             )
         {
             byte[] array = StrToByteArray(_text);
 
-            tsil_cvt_shmem_log_it(array);
+            tsil_cvt_shmem_log_error(array);
         }
 
-        /// <summary>
-        /// This sends the text through the same native entry point as log_it.
-        /// </summary>
         public static void log_warning(
             string _text
             )
         {
             byte[] array = StrToByteArray(_text);
 
-            tsil_cvt_shmem_log_it(array);
+            tsil_cvt_shmem_log_warning(array);
         }
 
         public static void log_debug(
