@@ -188,6 +188,71 @@ int tsil_service_stop(tsil_service *s)
     return tsil_shm_remove(s->qname);
 }
 
+void tsil_trace(tsil_svc_api *a, int deep, const char *what, int n)
+{
+    char line[TSIL_TEXT];
+    if (!(deep ? a->deep_debug : a->log_debug)) return;
+    snprintf(line, sizeof line, "%s %d", what, n);
+    tsil_log(a->svc.tag, "DEBUG", line);
+}
+
+void tsil_keep(tsil_svc_api *a, const char *line)
+{
+    char path[TSIL_TEXT];
+    const char *tmp = getenv("TMPDIR");
+    FILE *f;
+    if (a->console_debug) tsil_log(a->svc.tag, "QUEUED", line);
+    snprintf(path, sizeof path, "%s/tsil%d", tmp && tmp[0] ? tmp : "/tmp", a->bits == 32 ? 32 : 64);
+    mkdir(path, 0777);
+    snprintf(path + strlen(path), sizeof path - strlen(path), "/%s.log", a->svc.tag);
+    if ((f = fopen(path, "a"))) { fprintf(f, "%s\n", line); fclose(f); }
+}
+
+int tsil_heartbeat(tsil_svc_api *a, int bump)
+{
+    tsil_queue *q = a->svc.q;
+    if (!q) return TSIL_ERROR;
+    if (bump) return ++q->heartbeat;
+    q->heartbeat = 0;
+    return TSIL_SUCCESS;
+}
+
+int tsil_reader_open(tsil_svc_api *a)
+{
+    int size;
+    tsil_queue *q = tsil_shm_open(a->svc.qname, 0, &size);
+    if (!q) return TSIL_ERROR;
+    if (size < (int)sizeof(tsil_queue)) { tsil_shm_close(q, size); return TSIL_ERROR; }
+    if (a->reader) tsil_shm_close(a->reader, sizeof(tsil_queue));
+    a->reader = q;
+    a->started = 0;
+    return TSIL_SUCCESS;
+}
+
+int tsil_reader_clear(tsil_svc_api *a)
+{
+    if (!a->reader) return TSIL_ERROR;
+    tsil_queue_clear(a->reader);
+    return TSIL_SUCCESS;
+}
+
+int tsil_reader_start(tsil_svc_api *a, int start)
+{
+    if (!a->reader) return TSIL_ERROR;
+    a->started = start;
+    return TSIL_SUCCESS;
+}
+
+int tsil_reader_available(tsil_svc_api *a) { return a->reader ? tsil_queue_available(a->reader) : TSIL_ERROR; }
+int tsil_reader_heartbeat(tsil_svc_api *a) { return a->reader ? a->reader->heartbeat : TSIL_ERROR; }
+
+int tsil_reader_take(tsil_svc_api *a, char *buf)
+{
+    int n = a->reader && a->started ? tsil_queue_pop(a->reader, buf) : TSIL_ERROR;
+    tsil_trace(a, 1, "took bytes", n);
+    return n;
+}
+
 int tsil_msg_encode(char *buf, const char *node, const char *source, int severity, int code, const char *text)
 {
     return snprintf(buf, TSIL_SLOTSIZE, "%s\n%s\n%d\n%d\n%s", node, source, severity, code, text);

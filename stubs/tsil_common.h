@@ -57,6 +57,24 @@ typedef struct {
 int tsil_service_start(tsil_service *s);
 int tsil_service_stop(tsil_service *s);
 
+/* what the message log and the proxy share: their service, trace switches, log file folder
+ * (use_tsil32_paths/use_tsil64_paths: $TMPDIR or /tmp, then tsil32 or tsil64) and reader */
+typedef struct {
+    tsil_service svc;
+    int log_debug, deep_debug, console_debug, bits;
+    tsil_queue *reader;
+    int started;
+} tsil_svc_api;
+void tsil_trace(tsil_svc_api *a, int deep, const char *what, int n);
+void tsil_keep(tsil_svc_api *a, const char *line);
+int tsil_heartbeat(tsil_svc_api *a, int bump);
+int tsil_reader_open(tsil_svc_api *a);
+int tsil_reader_clear(tsil_svc_api *a);
+int tsil_reader_start(tsil_svc_api *a, int start);
+int tsil_reader_available(tsil_svc_api *a);
+int tsil_reader_heartbeat(tsil_svc_api *a);
+int tsil_reader_take(tsil_svc_api *a, char *buf);     /* buf: TSIL_SLOTSIZE + 1 bytes */
+
 /* the message log's wire and queue: node, source, severity, code and text, one per line */
 #define TSIL_MSGLOG_QUEUE "/TSIL_MSGLOG_API.queue"
 #define TSIL_MSGLOG_PORT 47100
