@@ -214,7 +214,7 @@ namespace GarmeLio {
 			myARRAY = StrToByteArray(_text);
 
 			//  call the API function...
-			tsend_import_log_it(myARRAY);
+			tsend_import_log_error(myARRAY);
 		}
 
 		public static void log_warning( string _text ) {
@@ -224,7 +224,7 @@ namespace GarmeLio {
 			myARRAY = StrToByteArray(_text);
 
 			//  call the API function...
-			tsend_import_log_it(myARRAY);
+			tsend_import_log_warning(myARRAY);
 		}
 
 		public static void sleep(Int32 _theMILLIseconds){tsend_import_sleep(_theMILLIseconds);}
@@ -262,6 +262,7 @@ namespace GarmeLio {
 
 			//  copy the file
 			myCODE = tsend_import_copy_file(myARRAYsrc,myARRAYdst,_ifEXISTSfail);
+			myRETval = (myCODE == Success);
 
 			return myRETval;
 		}
