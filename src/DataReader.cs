@@ -80,9 +80,10 @@ namespace GarmeLio
 				// The interface string must parse as an IP address, so the initial "DEFAULT" value
 				// throws and leaves flgSOCKETok false.
 				localIP = IPAddress.Parse(theMCASTinterface);
-			    clientIP = new IPEndPoint(localIP, theMCASTport);
-    			// The socket binds to the local interface on the group's port, then joins the
-    			// group on that same interface.
+			    clientIP = new IPEndPoint(IPAddress.Any, theMCASTport);
+    			// The socket binds to any address on the group's port, since a socket bound to a
+    			// unicast address receives no multicast datagrams, then joins the group on the
+    			// interface.
     			theMCASTsocket.Bind(clientIP);
 
                 // Multi-Cast option

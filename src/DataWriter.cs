@@ -208,7 +208,7 @@ namespace GarmeLio {
 			myARRAY = StrToByteArray(_text);
 
 			//  call the API function...
-			tsil_tcpip_log_it(myARRAY);
+			tsil_tcpip_log_error(myARRAY);
 		}
 
 		public void set_data_size(int _dataITEMScntr) { tsil_tcpip_data_set_size(_dataITEMScntr); }

@@ -41,17 +41,9 @@ int tsend_import_get_process_pid(void) { return (int)getpid(); }
 
 void tsend_import_define_event_log(const char *tag) { tsil_cstr(log_tag, sizeof log_tag, tag, -1); }
 
-static int log_line(const char *severity, const char *message)
-{
-    char text[TSIL_TEXT];
-    tsil_cstr(text, sizeof text, message, -1);
-    tsil_log(log_tag, severity, text);
-    return TSIL_SUCCESS;
-}
-
-int tsend_import_log_it(const char *m) { return log_line("INFO", m); }
-int tsend_import_log_error(const char *m) { return log_line("ERROR", m); }
-int tsend_import_log_warning(const char *m) { return log_line("WARNING", m); }
+int tsend_import_log_it(const char *m) { return tsil_log_message(log_tag, "INFO", m); }
+int tsend_import_log_error(const char *m) { return tsil_log_message(log_tag, "ERROR", m); }
+int tsend_import_log_warning(const char *m) { return tsil_log_message(log_tag, "WARNING", m); }
 
 void tsend_import_sleep(int ms) { if (ms > 0) usleep((useconds_t)ms * 1000); }
 float tsend_import_quiet_nan(void) { return nanf(""); }

@@ -41,17 +41,9 @@ int tsil_cvt_shmem_get_last_error(void) { return last_error; }
 
 void tsil_cvt_shmem_define_evt_log(const char *lpLOGTag) { tsil_cstr(log_tag, sizeof log_tag, lpLOGTag, -1); }
 
-static int log_line(const char *severity, const char *message)
-{
-    char text[TSIL_TEXT];
-    tsil_cstr(text, sizeof text, message, -1);
-    tsil_log(log_tag, severity, text);
-    return TSIL_SUCCESS;
-}
-
-int tsil_cvt_shmem_log_it(const char *m) { return log_line("INFO", m); }
-int tsil_cvt_shmem_log_error(const char *m) { return log_line("ERROR", m); }
-int tsil_cvt_shmem_log_warning(const char *m) { return log_line("WARNING", m); }
+int tsil_cvt_shmem_log_it(const char *m) { return tsil_log_message(log_tag, "INFO", m); }
+int tsil_cvt_shmem_log_error(const char *m) { return tsil_log_message(log_tag, "ERROR", m); }
+int tsil_cvt_shmem_log_warning(const char *m) { return tsil_log_message(log_tag, "WARNING", m); }
 void tsil_cvt_shmem_log_debug(int b) { debug = b; }
 
 int tsil_cvt_shmem_set_error_code(int code) { error_code = code; return TSIL_SUCCESS; }

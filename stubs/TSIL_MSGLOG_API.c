@@ -29,6 +29,7 @@ static void on_queued(const char *buf, int len)
     if (tsil_msg_decode(buf, &m) != TSIL_SUCCESS) return;
     snprintf(line, sizeof line, "%s %s severity %d code %d: %.4000s", m.node, m.source, m.severity, m.code, m.text);
     tsil_keep(&api, line);
+    tsil_queue_push(api.svc.q, buf, len);
 }
 
 int tsil_msglog_service_set_port(int port)

@@ -39,6 +39,7 @@ static void on_queued(const char *buf, int len)
     for (i = 0; i < len; i++) line[i] = buf[i] == '\n' ? ' ' : buf[i];
     line[len] = 0;
     tsil_keep(&api, line);
+    tsil_queue_push(api.svc.q, buf, len);
     if (event != SEM_FAILED) { sem_post(event); sem_close(event); }
 }
 

@@ -38,6 +38,14 @@ void tsil_log(const char *tag, const char *severity, const char *text)
     fflush(stdout);
 }
 
+int tsil_log_message(const char *tag, const char *severity, const void *message)
+{
+    char text[TSIL_TEXT];
+    tsil_cstr(text, sizeof text, message, -1);
+    tsil_log(tag, severity, text);
+    return TSIL_SUCCESS;
+}
+
 void *tsil_shm_create(const char *name, int size)
 {
     void *p;
@@ -149,8 +157,8 @@ static void *tsil_service_loop(void *arg)
         int n = (int)recv(s->fd, buf, TSIL_SLOTSIZE, 0);
         if (n < 0) continue;                    /* the receive time-out lets stop be seen */
         buf[n] = 0;
-        tsil_queue_push(s->q, buf, n);
-        if (s->on_queued) s->on_queued(buf, n);
+        if (s->on_queued) s->on_queued(buf, n);     /* it queues the datagram itself */
+        else tsil_queue_push(s->q, buf, n);
     }
     return NULL;
 }

@@ -17,6 +17,7 @@
 void tsil_cstr(char *dst, int dstsize, const void *src, int maxlen);
 int tsil_copy_out(void *dst, int dstsize, const char *src);
 void tsil_log(const char *tag, const char *severity, const char *text);
+int tsil_log_message(const char *tag, const char *severity, const void *message);  /* as it arrives */
 
 /* named shared memory: create replaces what was there; open maps what exists (size back in *size) */
 void *tsil_shm_create(const char *name, int size);
@@ -43,7 +44,7 @@ int tsil_queue_pop(tsil_queue *q, char *buf);        /* buf: TSIL_SLOTSIZE + 1 b
 int tsil_queue_available(tsil_queue *q);
 void tsil_queue_clear(tsil_queue *q);
 
-/* a service: listens for UDP on 127.0.0.1:port and queues what arrives; on_queued sees each one */
+/* a service: listens for UDP on 127.0.0.1:port and queues what arrives, or hands it to on_queued */
 typedef struct {
     const char *qname;
     const char *tag;
