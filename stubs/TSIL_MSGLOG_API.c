@@ -8,11 +8,11 @@
 #include <stdio.h>
 #include <unistd.h>
 
-static tsil_svc_api api = { { TSIL_MSGLOG_QUEUE, "TSIL_MSGLOG_API", TSIL_MSGLOG_PORT } };
-static int writer_port = TSIL_MSGLOG_PORT;
+static void on_queued(const char *buf, int len);
+static tsil_svc_api api = { .svc = { TSIL_MSGLOG_QUEUE, "TSIL_MSGLOG_API", TSIL_MSGLOG_PORT, .on_queued = on_queued },
+                            .writer_port = TSIL_MSGLOG_PORT };
 static char writer_node[TSIL_NAME], writer_source[TSIL_NAME];
-static struct sockaddr_in writer_addr;
-static int writer_open, return_mode, return_code;
+static int return_mode, return_code;
 static tsil_msg current;
 
 void tsil_msglog_set_log_debug(int b) { api.log_debug = b; }
@@ -22,6 +22,7 @@ int tsil_msglog_get_process_id(void) { return (int)getpid(); }
 void tsil_msglog_use_tsil32_paths(void) { api.bits = 32; }
 void tsil_msglog_use_tsil64_paths(void) { api.bits = 64; }
 
+/* prints and logs a message, then queues it */
 static void on_queued(const char *buf, int len)
 {
     tsil_msg m;
@@ -32,30 +33,13 @@ static void on_queued(const char *buf, int len)
     tsil_queue_push(api.svc.q, buf, len);
 }
 
-int tsil_msglog_service_set_port(int port)
-{
-    if (api.svc.running || port < 1 || port > 65535) return TSIL_ERROR;
-    api.svc.port = port;
-    return TSIL_SUCCESS;
-}
-
-int tsil_msglog_service_start(void)
-{
-    api.svc.on_queued = on_queued;
-    tsil_trace(&api, 0, "service start on port", api.svc.port);
-    return tsil_service_start(&api.svc);
-}
-
-int tsil_msglog_service_stop(void) { tsil_trace(&api, 0, "service stop on port", api.svc.port); return tsil_service_stop(&api.svc); }
+int tsil_msglog_service_set_port(int port) { return tsil_set_port(&api, 0, port); }
+int tsil_msglog_service_start(void) { return tsil_run_service(&api, 1); }
+int tsil_msglog_service_stop(void) { return tsil_run_service(&api, 0); }
 int tsil_msglog_service_clear_heartbeat(void) { return tsil_heartbeat(&api, 0); }
 int tsil_msglog_service_bump_heartbeat(void) { return tsil_heartbeat(&api, 1); }
 
-int tsil_msglog_writer_set_port(int port)
-{
-    if (port < 1 || port > 65535) return TSIL_ERROR;
-    writer_port = port;
-    return TSIL_SUCCESS;
-}
+int tsil_msglog_writer_set_port(int port) { return tsil_set_port(&api, 1, port); }
 
 int tsil_msglog_writer_set_node(const char *node) { tsil_cstr(writer_node, sizeof writer_node, node, -1); return TSIL_SUCCESS; }
 int tsil_msglog_writer_set_source(const char *source) { tsil_cstr(writer_source, sizeof writer_source, source, -1); return TSIL_SUCCESS; }
@@ -66,21 +50,12 @@ int tsil_msglog_writer_set_return_code(int code) { return_code = code; return TS
 
 int tsil_msglog_writer_open(const char *host, const char *node, const char *source)
 {
-    char h[TSIL_NAME];
-    tsil_cstr(h, sizeof h, host, -1);
     tsil_msglog_writer_set_node(node);
     tsil_msglog_writer_set_source(source);
-    writer_open = tsil_loopback(h, writer_port, &writer_addr) == TSIL_SUCCESS;
-    tsil_trace(&api, 0, "writer open to port", writer_port);
-    return writer_open ? TSIL_SUCCESS : TSIL_ERROR;
+    return tsil_writer_open(&api, host);
 }
 
-int tsil_msglog_writer_close(void)
-{
-    if (!writer_open) return TSIL_ERROR;
-    writer_open = 0;
-    return TSIL_SUCCESS;
-}
+int tsil_msglog_writer_close(void) { return tsil_writer_close(&api); }
 
 int tsil_msglog_writer_severity_DEBUG(void) { return TSIL_SEV_DEBUG; }
 int tsil_msglog_writer_severity_INFO(void) { return TSIL_SEV_INFO; }
@@ -90,12 +65,9 @@ int tsil_msglog_writer_severity_ERROR(void) { return TSIL_SEV_ERROR; }
 int tsil_msglog_writer_send_message(int severity, int code, const char *message)
 {
     char text[TSIL_TEXT], buf[TSIL_SLOTSIZE];
-    int n;
-    if (!writer_open) return TSIL_ERROR;
     tsil_cstr(text, sizeof text, message, -1);
-    n = tsil_msg_encode(buf, writer_node, writer_source, severity, code, text);
-    tsil_trace(&api, 1, "send bytes", n);
-    if (tsil_udp_send(&writer_addr, buf, n) != TSIL_SUCCESS) return TSIL_ERROR;
+    if (tsil_writer_send(&api, buf, tsil_msg_encode(buf, writer_node, writer_source, severity, code, text)) != TSIL_SUCCESS)
+        return TSIL_ERROR;
     return return_mode ? return_code : TSIL_SUCCESS;
 }
 

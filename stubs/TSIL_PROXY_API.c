@@ -17,10 +17,9 @@
 #define MAX_TAGS 256
 typedef struct { char name[64]; float value; int has_value; } tag;
 
-static tsil_svc_api api = { { "/TSIL_PROXY_API.queue", "TSIL_PROXY_API", 47101 } };
-static int writer_port = 47101;
-static struct sockaddr_in writer_addr;
-static int writer_open;
+static void on_queued(const char *buf, int len);
+static tsil_svc_api api = { .svc = { "/TSIL_PROXY_API.queue", "TSIL_PROXY_API", 47101, .on_queued = on_queued },
+                            .writer_port = 47101 };
 static tag writer_tags[MAX_TAGS], reader_tags[MAX_TAGS];
 static int writer_count, reader_count;
 
@@ -31,6 +30,7 @@ int tsil_proxy_get_process_id(void) { return (int)getpid(); }
 void tsil_proxy_use_tsil32_paths(void) { api.bits = 32; }
 void tsil_proxy_use_tsil64_paths(void) { api.bits = 64; }
 
+/* prints and logs a list, queues it, then raises the event */
 static void on_queued(const char *buf, int len)
 {
     char line[TSIL_SLOTSIZE + 1];
@@ -43,26 +43,14 @@ static void on_queued(const char *buf, int len)
     if (event != SEM_FAILED) { sem_post(event); sem_close(event); }
 }
 
-int tsil_proxy_service_set_port(int port)
-{
-    if (api.svc.running || port < 1 || port > 65535) return TSIL_ERROR;
-    api.svc.port = port;
-    return TSIL_SUCCESS;
-}
-
-int tsil_proxy_service_start(void)
-{
-    api.svc.on_queued = on_queued;
-    tsil_trace(&api, 0, "service start on port", api.svc.port);
-    return tsil_service_start(&api.svc);
-}
+int tsil_proxy_service_set_port(int port) { return tsil_set_port(&api, 0, port); }
+int tsil_proxy_service_start(void) { return tsil_run_service(&api, 1); }
 
 /* the service's queue and event go with it */
 int tsil_proxy_service_stop(void)
 {
-    tsil_trace(&api, 0, "service stop on port", api.svc.port);
     sem_unlink(EVENT);
-    return tsil_service_stop(&api.svc);
+    return tsil_run_service(&api, 0);
 }
 
 int tsil_proxy_service_clear_heartbeat(void) { return tsil_heartbeat(&api, 0); }
@@ -85,28 +73,9 @@ int tsil_proxy_open_event(void)
     return TSIL_SUCCESS;
 }
 
-int tsil_proxy_writer_set_port(int port)
-{
-    if (port < 1 || port > 65535) return TSIL_ERROR;
-    writer_port = port;
-    return TSIL_SUCCESS;
-}
-
-int tsil_proxy_writer_open(const char *host)
-{
-    char h[TSIL_NAME];
-    tsil_cstr(h, sizeof h, host, -1);
-    writer_open = tsil_loopback(h, writer_port, &writer_addr) == TSIL_SUCCESS;
-    tsil_trace(&api, 0, "writer open to port", writer_port);
-    return writer_open ? TSIL_SUCCESS : TSIL_ERROR;
-}
-
-int tsil_proxy_writer_close(void)
-{
-    if (!writer_open) return TSIL_ERROR;
-    writer_open = 0;
-    return TSIL_SUCCESS;
-}
+int tsil_proxy_writer_set_port(int port) { return tsil_set_port(&api, 1, port); }
+int tsil_proxy_writer_open(const char *host) { return tsil_writer_open(&api, host); }
+int tsil_proxy_writer_close(void) { return tsil_writer_close(&api); }
 
 int tsil_proxy_writer_clear_tag_list(void) { writer_count = 0; return TSIL_SUCCESS; }
 
@@ -136,11 +105,9 @@ int tsil_proxy_writer_send_message(void)
 {
     char buf[TSIL_SLOTSIZE];
     int i, n = 0;
-    if (!writer_open) return TSIL_ERROR;
     for (i = 0; i < writer_count && n < TSIL_SLOTSIZE - 100; i++)
         n += snprintf(buf + n, sizeof buf - n, "%s=%.9g\n", writer_tags[i].name, writer_tags[i].value);
-    tsil_trace(&api, 1, "send bytes", n);
-    return tsil_udp_send(&writer_addr, buf, n);
+    return tsil_writer_send(&api, buf, n);
 }
 
 int tsil_proxy_reader_open(void) { return tsil_reader_open(&api); }

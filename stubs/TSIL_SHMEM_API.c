@@ -92,7 +92,8 @@ int tsil_shmem_api_write_string_type(int offset, int maxlen, const char *text)
 int tsil_shmem_api_read_string_type(int offset, int maxlen, char *out)
 {
     char t[TSIL_TEXT];
-    if (maxlen < 1 || !in_region(offset, maxlen)) return fail(ERANGE);
+    if (maxlen < 1 || !in_region(offset, 1)) return fail(ERANGE);
+    if (maxlen > region_size - offset) maxlen = region_size - offset;   /* the text may end the region */
     tsil_cstr(t, sizeof t, region + offset, maxlen);
     return tsil_copy_out(out, TSIL_TEXT, t);
 }

@@ -216,6 +216,43 @@ void tsil_keep(tsil_svc_api *a, const char *line)
     if ((f = fopen(path, "a"))) { fprintf(f, "%s\n", line); fclose(f); }
 }
 
+/* the service's port (not while it runs), or the writer's */
+int tsil_set_port(tsil_svc_api *a, int writer, int port)
+{
+    if (port < 1 || port > 65535 || (!writer && a->svc.running)) return TSIL_ERROR;
+    *(writer ? &a->writer_port : &a->svc.port) = port;
+    return TSIL_SUCCESS;
+}
+
+int tsil_run_service(tsil_svc_api *a, int start)
+{
+    tsil_trace(a, 0, start ? "service start on port" : "service stop on port", a->svc.port);
+    return start ? tsil_service_start(&a->svc) : tsil_service_stop(&a->svc);
+}
+
+int tsil_writer_open(tsil_svc_api *a, const void *host)
+{
+    char h[TSIL_NAME];
+    tsil_cstr(h, sizeof h, host, -1);
+    a->writer_open = tsil_loopback(h, a->writer_port, &a->writer_addr) == TSIL_SUCCESS;
+    tsil_trace(a, 0, "writer open to port", a->writer_port);
+    return a->writer_open ? TSIL_SUCCESS : TSIL_ERROR;
+}
+
+int tsil_writer_close(tsil_svc_api *a)
+{
+    if (!a->writer_open) return TSIL_ERROR;
+    a->writer_open = 0;
+    return TSIL_SUCCESS;
+}
+
+int tsil_writer_send(tsil_svc_api *a, const char *buf, int len)
+{
+    if (!a->writer_open) return TSIL_ERROR;
+    tsil_trace(a, 1, "send bytes", len);
+    return tsil_udp_send(&a->writer_addr, buf, len);
+}
+
 int tsil_heartbeat(tsil_svc_api *a, int bump)
 {
     tsil_queue *q = a->svc.q;

@@ -65,7 +65,14 @@ typedef struct {
     int log_debug, deep_debug, console_debug, bits;
     tsil_queue *reader;
     int started;
+    int writer_port, writer_open;
+    struct sockaddr_in writer_addr;
 } tsil_svc_api;
+int tsil_set_port(tsil_svc_api *a, int writer, int port);
+int tsil_run_service(tsil_svc_api *a, int start);
+int tsil_writer_open(tsil_svc_api *a, const void *host);
+int tsil_writer_close(tsil_svc_api *a);
+int tsil_writer_send(tsil_svc_api *a, const char *buf, int len);
 void tsil_trace(tsil_svc_api *a, int deep, const char *what, int n);
 void tsil_keep(tsil_svc_api *a, const char *line);
 int tsil_heartbeat(tsil_svc_api *a, int bump);
