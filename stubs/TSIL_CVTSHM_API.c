@@ -68,7 +68,7 @@ int tsil_cvt_shmem_initialize(const char *name, int maxCHANNELcount, int numHEAD
     if (maxCHANNELcount < 1 || numHEADERitems < 0) return fail(EINVAL);
     if (table) tsil_cvt_shmem_close();
     shm_name(n, name);
-    table_size = TSIL_CVT_SIZE(maxCHANNELcount);
+    table_size = TSIL_CVT_SIZE(maxCHANNELcount, numHEADERitems);
     if (!(table = tsil_shm_create(n, table_size))) return fail(errno);
     table->max_channels = maxCHANNELcount;
     table->header_items = numHEADERitems;

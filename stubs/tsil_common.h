@@ -91,12 +91,12 @@ typedef struct { char node[TSIL_NAME]; char source[TSIL_NAME]; int severity; int
 int tsil_msg_encode(char *buf, const char *node, const char *source, int severity, int code, const char *text);
 int tsil_msg_decode(const char *buf, tsil_msg *m);
 
-/* the CVT table: head, then the channels, then their values */
+/* the CVT table: head, its header items (int32), then the channels, then their values */
 #define TSIL_CVT_SHM "/TSIL_CVTSHM_API.%s.%s"   /* namespace, table name */
 typedef struct { int max_channels; int header_items; int buffer_id; int alive_cntr; } tsil_cvt_head;
 typedef struct { int used; char name[64]; char units[32]; } tsil_cvt_chan;
-#define TSIL_CVT_SIZE(n) ((int)(sizeof(tsil_cvt_head) + (n) * (sizeof(tsil_cvt_chan) + sizeof(float))))
-#define TSIL_CVT_CHAN(h) ((tsil_cvt_chan *)((h) + 1))
+#define TSIL_CVT_SIZE(n, items) ((int)(sizeof(tsil_cvt_head) + (items) * sizeof(int) + (n) * (sizeof(tsil_cvt_chan) + sizeof(float))))
+#define TSIL_CVT_CHAN(h) ((tsil_cvt_chan *)((int *)((h) + 1) + (h)->header_items))
 #define TSIL_CVT_VALUES(h) ((float *)(TSIL_CVT_CHAN(h) + (h)->max_channels))
 
 /* the TSEND import service table */
