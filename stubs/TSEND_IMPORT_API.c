@@ -163,10 +163,9 @@ int tsend_import_service_create(void)
 int tsend_import_service_open(void)
 {
     int size;
-    tsil_import_table *t = tsil_shm_open(TSIL_IMPORT_SHM, 0, &size);
+    tsil_import_table *t = tsil_shm_open(TSIL_IMPORT_SHM, 0, sizeof *table, &size);
     trace(log_debug, "opened", TSIL_IMPORT_SHM, t != NULL);
     if (!t) return ERR_NOT_OPEN;
-    if (size < (int)sizeof *table) { tsil_shm_close(t, size); return ERR_NOT_OPEN; }
     if (table) tsend_import_service_close();
     table = t;
     return TSIL_SUCCESS;

@@ -81,7 +81,7 @@ int tsil_api_open_shared_memory(void)
     int size;
     if (!initialized) return TSIL_ERROR;
     snprintf(n, sizeof n, TSIL_CVT_SHM, "Local", table_name);
-    if (!(h = tsil_shm_open(n, 1, &size))) return TSIL_ERROR;
+    if (!(h = tsil_shm_open(n, 1, sizeof *table, &size))) return TSIL_ERROR;
     tsil_shm_close(table, table_size);
     table = h;
     table_size = size;
@@ -92,7 +92,7 @@ int tsil_api_open_shared_memory(void)
 int tsil_api_open_local_rfm(void)
 {
     int size;
-    void *p = tsil_shm_open(TSIL_LRFM_SHM, 0, &size);
+    void *p = tsil_shm_open(TSIL_LRFM_SHM, 0, 1, &size);
     if (!p) return TSIL_ERROR;
     tsil_shm_close(rfm, rfm_size);
     rfm = p;

@@ -83,7 +83,7 @@ static int open_table(const char *name, int ro)
     tsil_cvt_head *h;
     int size;
     shm_name(n, name);
-    if (!(h = tsil_shm_open(n, ro, &size))) return fail(errno);
+    if (!(h = tsil_shm_open(n, ro, sizeof *table, &size))) return fail(errno);
     if (table) tsil_cvt_shmem_close();
     table = h;
     table_size = size;

@@ -36,9 +36,8 @@ static int dev_create(device *d, int size)
 static int dev_open(device *d, int need)
 {
     int size;
-    char *p = tsil_shm_open(TSIL_LRFM_SHM, 0, &size);
+    char *p = tsil_shm_open(TSIL_LRFM_SHM, 0, need, &size);
     if (!p) return TSIL_ERROR;
-    if (size < need) { tsil_shm_close(p, size); return TSIL_ERROR; }
     if (d->mem) tsil_shm_close(d->mem, d->size);
     d->mem = p;
     d->size = size;

@@ -54,8 +54,7 @@ int tsil_shmem_api_open_shmem(int theSIZEbytes)
     int size;
     char *p;
     if (!name[0]) return fail(EINVAL);
-    if (!(p = tsil_shm_open(name, 0, &size))) return fail(errno);
-    if (size < theSIZEbytes) { tsil_shm_close(p, size); return fail(ERANGE); }
+    if (!(p = tsil_shm_open(name, 0, theSIZEbytes, &size))) return fail(errno);
     if (region) tsil_shmem_api_close_shmem();
     region = p;
     region_size = size;

@@ -66,7 +66,7 @@ int tsil_stdout_open(void)
     head *h;
     int size;
     shm_name(n);
-    if (!map_name[0] || !(h = tsil_shm_open(n, 0, &size))) return TSIL_ERROR;
+    if (!map_name[0] || !(h = tsil_shm_open(n, 0, sizeof(head), &size))) return TSIL_ERROR;
     if (map) tsil_stdout_close();
     map = h;
     map_size = size;

@@ -145,9 +145,9 @@ static void serve_data(int fd, int big)
 static void serve_import(int fd, const char *command)
 {
     char line[256], name[64];
-    int size = 0, i, n, scaled, scale, put = 0;
-    tsil_import_table *t = tsil_shm_open(TSIL_IMPORT_SHM, 0, &size);
-    if (!t || size < (int)sizeof *t) { tsil_shm_close(t, size); send_text(fd, "-1\n"); return; }
+    int size, i, n, scaled, scale, put = 0;
+    tsil_import_table *t = tsil_shm_open(TSIL_IMPORT_SHM, 0, sizeof *t, &size);
+    if (!t) { send_text(fd, "-1\n"); return; }
     if (strncmp(command, "IDATA ", 6) == 0) {
         for (n = atoi(command + 6); n > 0 && read_line(fd, line, sizeof line) >= 0; n--)
             if (sscanf(line, "%d %d %63[^\n]", &scaled, &scale, name) == 3)

@@ -60,13 +60,14 @@ void *tsil_shm_create(const char *name, int size)
     return p == MAP_FAILED ? NULL : p;
 }
 
-void *tsil_shm_open(const char *name, int readonly, int *size)
+void *tsil_shm_open(const char *name, int readonly, int need, int *size)
 {
     struct stat st;
     void *p;
     int fd = shm_open(name, readonly ? O_RDONLY : O_RDWR, 0);
     if (fd < 0) return NULL;
     if (fstat(fd, &st) != 0 || st.st_size < 1) { close(fd); errno = ENOENT; return NULL; }
+    if (st.st_size < need) { close(fd); errno = ERANGE; return NULL; }
     p = mmap(NULL, st.st_size, readonly ? PROT_READ : PROT_READ | PROT_WRITE, MAP_SHARED, fd, 0);
     close(fd);
     if (p == MAP_FAILED) return NULL;
@@ -265,9 +266,8 @@ int tsil_heartbeat(tsil_svc_api *a, int bump)
 int tsil_reader_open(tsil_svc_api *a)
 {
     int size;
-    tsil_queue *q = tsil_shm_open(a->svc.qname, 0, &size);
+    tsil_queue *q = tsil_shm_open(a->svc.qname, 0, sizeof(tsil_queue), &size);
     if (!q) return TSIL_ERROR;
-    if (size < (int)sizeof(tsil_queue)) { tsil_shm_close(q, size); return TSIL_ERROR; }
     if (a->reader) tsil_shm_close(a->reader, sizeof(tsil_queue));
     a->reader = q;
     a->started = 0;

@@ -19,9 +19,10 @@ int tsil_copy_out(void *dst, int dstsize, const char *src);
 void tsil_log(const char *tag, const char *severity, const char *text);
 int tsil_log_message(const char *tag, const char *severity, const void *message);  /* as it arrives */
 
-/* named shared memory: create replaces what was there; open maps what exists (size back in *size) */
+/* named shared memory: create replaces what was there; open maps what exists, when it holds at
+ * least need bytes (its size back in *size) */
 void *tsil_shm_create(const char *name, int size);
-void *tsil_shm_open(const char *name, int readonly, int *size);
+void *tsil_shm_open(const char *name, int readonly, int need, int *size);
 void tsil_shm_close(void *p, int size);
 int tsil_shm_remove(const char *name);
 
