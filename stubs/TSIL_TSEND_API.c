@@ -98,9 +98,13 @@ static int read_files(const char *ini, const char *setup)
 int tsil_tsend_server_open(int h, int port, const char *ini, const char *setup)
 {
     char i[TSIL_TEXT], s[TSIL_TEXT];
+    int k;
     tsil_cstr(i, sizeof i, ini, -1);
     tsil_cstr(s, sizeof s, setup, -1);
     if (srv_open || port < 1 || port > 65535 || read_files(i, s) != TSIL_SUCCESS) return TSIL_ERROR;
+    pthread_mutex_lock(&lock);
+    for (k = 0; k < num_served; k++) served[k].scale = scale_of(served[k].name);   /* a list built before the open */
+    pthread_mutex_unlock(&lock);
     srv_handle = h;
     srv_port = port;
     srv_open = 1;

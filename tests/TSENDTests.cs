@@ -64,6 +64,21 @@ namespace GarmeLio.Tests
         }
 
         [Fact]
+        public void Server_scales_a_tag_list_built_before_it_opens()
+        {
+            TSEND.clear_tag_list();
+            TSEND.add_tag_name("BAR_EGT");
+            TSEND.add_tag_name("FLOW");
+            Assert.Equal(TSEND.Success, TSEND.open_server(Handle, 47114, "data/tsend.ini", "data/tsend_setup_list.txt"));
+            try
+            {
+                Assert.Equal(100, TSEND.get_scale_factor(Handle, 0));
+                Assert.Equal(10, TSEND.get_scale_factor(Handle, 1));
+            }
+            finally { TSEND.close_server(Handle); }
+        }
+
+        [Fact]
         public void Client_reads_the_list_data_and_status()
         {
             StartServer(47111);
