@@ -118,10 +118,13 @@ namespace GarmeLio
 
         public static byte[] StrToByteArray(string str)
         {
-            // Produces the UTF-8 bytes of the string with no terminator appended. A null string
-            // throws here, so callers that accept null check for it first.
+            // Produces the UTF-8 bytes of the string and a terminating zero, since the native side
+            // reads a C string. A null string throws here, so callers that accept null check for
+            // it first.
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
 
         public static int set_configuration_file(
@@ -273,7 +276,7 @@ namespace GarmeLio
                 return null;    // No data
 
             // Convert the bytes returned to a string
-            tag_name = System.Text.Encoding.Default.GetString(array, 0, numBYTESreturned);
+            tag_name = System.Text.Encoding.UTF8.GetString(array, 0, numBYTESreturned);
 
             return tag_name;
         }
@@ -297,7 +300,7 @@ namespace GarmeLio
                 return null;    // No data
 
             // Convert the bytes returned to a string
-            tag_name = System.Text.Encoding.Default.GetString(array, 0, numBYTESreturned);
+            tag_name = System.Text.Encoding.UTF8.GetString(array, 0, numBYTESreturned);
 
             return tag_name;
         }

@@ -168,10 +168,12 @@ namespace GarmeLio
 
         public static byte[] StrToByteArray(string str)
         {
-            // Produces UTF-8 bytes with no terminator. A null string throws, so only initialize,
-            // open and open_read_only accept a null name.
+            // Produces UTF-8 bytes and a terminating zero for the native C string. A null string
+            // throws, so only initialize, open and open_read_only accept a null name.
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
 
 
@@ -394,7 +396,7 @@ namespace GarmeLio
                 return null;    // No data
 
             // Convert the bytes returned to a string
-            tag_name = System.Text.Encoding.Default.GetString(array, 0, numBYTESreturned);
+            tag_name = System.Text.Encoding.UTF8.GetString(array, 0, numBYTESreturned);
 
             return tag_name;
         }

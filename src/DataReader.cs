@@ -102,6 +102,7 @@ namespace GarmeLio
 			catch (Exception e)
 			{
 				Console.WriteLine(e);
+				theMCASTsocket?.Close();
 				
 				// Something went wrong
 				flgSOCKETok = false;

@@ -48,7 +48,9 @@ namespace GarmeLio {
 		#region UTILITIES
 		public static byte[] StrToByteArray(string str) {
 			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-			return encoding.GetBytes(str);
+			byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+			encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+			return myBYTES;
 		}
 		#endregion
 
@@ -121,6 +123,7 @@ namespace GarmeLio {
 				// The exception is printed, not rethrown, so callers only see -1 and the flag
 				// stays false.
 				Console.WriteLine("\n {0}", e);
+				theMCASTsocket?.Close();
 				myRETval = false;
 			}
 

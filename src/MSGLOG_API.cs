@@ -115,15 +115,17 @@ namespace GarmeLio
         private static extern int tsil_msglog_reader_code();
 
         /// <summary>
-        /// Encodes as UTF-8. GetBytes adds no byte-order mark and no trailing zero, so the array
-        /// length equals the encoded length: "node1" gives 5 bytes and "é" gives 2. An empty string
-        /// gives a zero-length array, and a null string throws ArgumentNullException before any
-        /// native call.
+        /// Encodes as UTF-8 with no byte-order mark, then a terminating zero for the native C
+        /// string, so the array is one byte longer than the encoded length: "node1" gives 6 bytes
+        /// and "é" gives 3. An empty string gives the zero alone, and a null string throws
+        /// ArgumentNullException before any native call.
         /// </summary>
         public static byte[] StrToByteArray(string str)
         {
             System.Text.UTF8Encoding encoding=new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
         public static void set_log_debug(bool _b)
         {
@@ -272,9 +274,9 @@ namespace GarmeLio
 
             n=tsil_msglog_reader_node(buff);
             if(n<1) return null;
-            // Encoding.Default is the system ANSI code page on .NET Framework. For example, n=5
-            // decodes the first 5 bytes of the buffer and ignores the rest.
-            s=System.Text.Encoding.Default.GetString(buff, 0, n);
+            // Decoded as UTF-8, as the strings going out are encoded. For example, n=5 decodes the
+            // first 5 bytes of the buffer and ignores the rest.
+            s=System.Text.Encoding.UTF8.GetString(buff, 0, n);
             return s;
         }
         /// <summary>
@@ -288,7 +290,7 @@ namespace GarmeLio
 
             n=tsil_msglog_reader_source(buff);
             if(n<1) return null;
-            s=System.Text.Encoding.Default.GetString(buff, 0, n);
+            s=System.Text.Encoding.UTF8.GetString(buff, 0, n);
             return s;
         }
         /// <summary>
@@ -302,7 +304,7 @@ namespace GarmeLio
 
             n=tsil_msglog_reader_text(buff);
             if(n<1) return null;
-            s=System.Text.Encoding.Default.GetString(buff, 0, n);
+            s=System.Text.Encoding.UTF8.GetString(buff, 0, n);
             return s;
         }
         public static int reader_get_severity()

@@ -96,13 +96,15 @@ namespace GarmeLio
         private static extern int tsil_proxy_open_event();
 
         /// <summary>
-        /// Produces UTF-8 bytes with no byte-order mark or trailing zero. An empty string gives a
-        /// zero-length array, and null throws ArgumentNullException.
+        /// Produces UTF-8 bytes with no byte-order mark, then a terminating zero for the native C
+        /// string. An empty string gives the zero alone, and null throws ArgumentNullException.
         /// </summary>
         public static byte[] StrToByteArray(string str)
         {
             System.Text.UTF8Encoding encoding=new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
         public static void set_log_debug(bool _b)
         {
@@ -224,8 +226,8 @@ namespace GarmeLio
         }
         /// <summary>
         /// The index is passed through unchecked. The result is read as a byte count: below 1
-        /// returns null, otherwise that many bytes of the 4096-byte buffer are decoded with
-        /// Encoding.Default, the ANSI code page.
+        /// returns null, otherwise that many bytes of the 4096-byte buffer are decoded as UTF-8,
+        /// as the names going out are encoded.
         /// </summary>
         public static string reader_get_tag_name(int _theLISTindex)
         {
@@ -235,7 +237,7 @@ namespace GarmeLio
 
             n=tsil_proxy_reader_get_tag_name(_theLISTindex, buff);
             if(n<1) return null;
-            s=System.Text.Encoding.Default.GetString(buff, 0, n);
+            s=System.Text.Encoding.UTF8.GetString(buff, 0, n);
             return s;
         }
         /// <summary>

@@ -173,7 +173,9 @@ namespace GarmeLio {
         public static byte[] StrToByteArray(string str)
         {
             System.Text.UTF8Encoding encoding=new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
 
         // Wrapper methods:
@@ -182,7 +184,7 @@ namespace GarmeLio {
 
         /// <summary>
         /// Must be called before create, open or any read or write, because the native layer uses
-        /// this name to find the region. The name is sent as UTF-8 bytes with no terminating zero
+        /// this name to find the region. The name is sent as UTF-8 bytes with a terminating zero
         /// added here.
         /// </summary>
         public static int set_shmem_name(string _lpSHMEMname) 
@@ -245,8 +247,6 @@ namespace GarmeLio {
         /// </summary>
         public static int write_string(int _theSHMEMoffset, int _maxSTRINGlen, string _lpCHARstring)
         { 
-            // The byte array carries no terminating zero, so the native call relies on the maximum
-            // length passed with it to bound the copy.
             byte[] ptrCHARstring = StrToByteArray(_lpCHARstring);
             int n_stringlength = tsil_shmem_api_write_string_type(_theSHMEMoffset, _maxSTRINGlen, ptrCHARstring);
             return n_stringlength; 
@@ -276,7 +276,7 @@ namespace GarmeLio {
                     // Only the count of bytes reported by the native call is decoded, so unused
                     // buffer bytes never reach the string; a count of zero or below returns null
                     // instead of an empty string.
-                    mystring = System.Text.Encoding.Default.GetString(ptrCHARstring, 0, n_stringlength);
+                    mystring = System.Text.Encoding.UTF8.GetString(ptrCHARstring, 0, n_stringlength);
                     return mystring;                    
                 }
             }
@@ -288,7 +288,7 @@ namespace GarmeLio {
             byte[] ptrCHARstring;
 
             // A non-null pad string is converted to UTF-8 bytes and handed over as the pad; "\0"
-            // becomes a single zero byte, so the field is filled out with null characters.
+            // begins with a zero byte, so the field is filled out with null characters.
             if (_lpPADarray != null) {
                 ptrCHARstring = StrToByteArray(_lpCHARstring);
                 byte[] ptrPADarray = StrToByteArray(_lpPADarray);
@@ -328,9 +328,8 @@ namespace GarmeLio {
                 }
                 else {
                     // A zero or negative length from the native call means nothing was read and
-                    // gives null; otherwise exactly that many bytes are decoded with the default
-                    // code page.
-                    mystring = System.Text.Encoding.Default.GetString(ptrCHARstring, 0, n_stringlength);
+                    // gives null; otherwise exactly that many bytes are decoded as UTF-8.
+                    mystring = System.Text.Encoding.UTF8.GetString(ptrCHARstring, 0, n_stringlength);
                     return mystring;                    
                 }
             }
@@ -340,7 +339,7 @@ namespace GarmeLio {
                     return null;
                 }
                 else {
-                    mystring = System.Text.Encoding.Default.GetString(ptrCHARstring, 0, n_stringlength);
+                    mystring = System.Text.Encoding.UTF8.GetString(ptrCHARstring, 0, n_stringlength);
                     return mystring;                    
                 }
             }

@@ -135,7 +135,9 @@ namespace GarmeLio {
         public static byte[] StrToByteArray(string str)
         {
             System.Text.UTF8Encoding encoding=new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
 
 
@@ -199,7 +201,7 @@ namespace GarmeLio {
 
         public static int get_index_from_tag_name(string _lpTAGname, bool _flgIGNOREcase)
         {
-            // The name is sent as UTF-8 bytes with no terminating zero; the flag is passed on so
+            // The name is sent as UTF-8 bytes with a terminating zero; the flag is passed on so
             // the native side can choose a case-insensitive match.
             byte[] _lpTAGnameCHARarray = StrToByteArray(_lpTAGname);
             return tsil_stdout_get_index_from_tag_name(_lpTAGnameCHARarray, _flgIGNOREcase); 
@@ -240,9 +242,9 @@ namespace GarmeLio {
                     return null;
             }
             else {
-                // Only the reported byte count is decoded, using the system default code page, so
-                // any bytes left over in the buffer are ignored.
-                mystring = System.Text.Encoding.Default.GetString(ptrCHARstring, 0, n_stringlength);
+                // Only the reported byte count is decoded, as UTF-8, so any bytes left over in the
+                // buffer are ignored.
+                mystring = System.Text.Encoding.UTF8.GetString(ptrCHARstring, 0, n_stringlength);
                 return mystring;                    
             }
         }

@@ -192,13 +192,15 @@ namespace GarmeLio
 
         #region Marshalling Helpers
         /// <summary>
-        /// Encodes as UTF-8 with no byte-order mark and no terminating zero byte; a null string
-        /// throws ArgumentNullException before any native call is made.
+        /// Encodes as UTF-8 with no byte-order mark, then a terminating zero byte for the native C
+        /// string; a null string throws ArgumentNullException before any native call is made.
         /// </summary>
         public static byte[] StrToByteArray(string str)
         {
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
         #endregion
 
@@ -345,9 +347,8 @@ namespace GarmeLio
                 return null;
             else
             {
-                // Decoded with Encoding.Default, the system ANSI code page, while outgoing strings
-                // in this class are encoded as UTF-8.
-                myTagName = System.Text.Encoding.Default.GetString(mynameBytes, 0, myLength);
+                // Decoded as UTF-8, as outgoing strings in this class are encoded.
+                myTagName = System.Text.Encoding.UTF8.GetString(mynameBytes, 0, myLength);
                 return myTagName;
             }
         }
@@ -438,8 +439,8 @@ namespace GarmeLio
         }
 
         /// <summary>
-        /// Same buffer rule as get_tag_name: 256 bytes, null for a length below 1, decoded with
-        /// Encoding.Default.
+        /// Same buffer rule as get_tag_name: 256 bytes, null for a length below 1, decoded as
+        /// UTF-8.
         /// </summary>
         public static string client_get_tag_name(int _theLISTindex)
         {
@@ -453,7 +454,7 @@ namespace GarmeLio
                 return null;
             else
             {
-                myTagName = System.Text.Encoding.Default.GetString(mynameBytes, 0, myLength);
+                myTagName = System.Text.Encoding.UTF8.GetString(mynameBytes, 0, myLength);
                 return myTagName;
             }
         }

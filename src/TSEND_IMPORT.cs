@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 namespace GarmeLio {
 
 	/// <summary>
-	/// Static wrappers over TSEND_IMPORT_API.dll. Strings go in as UTF-8 bytes, and text results
-	/// are decoded with Encoding.Default.
+	/// Static wrappers over TSEND_IMPORT_API.dll. Strings go in as UTF-8 bytes with a terminating
+	/// zero, and text results are decoded as UTF-8.
 	/// </summary>
 	public class TSEND_IMPORT {
 
@@ -171,7 +171,9 @@ namespace GarmeLio {
 		/// </summary>
 		public static byte[] StrToByteArray(string str) {
 			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-			return encoding.GetBytes(str);
+			byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+			encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+			return myBYTES;
 		}
 		#endregion
 
@@ -270,9 +272,7 @@ namespace GarmeLio {
 		/// <summary>
 		/// The native side writes into a 256-byte buffer and returns a length. Any length below 1
 		/// gives null, so an empty result and an error code look the same to callers. The bytes are
-		/// decoded with the ANSI code page, not UTF-8, so non-ASCII text may not round-trip if the
-		/// bytes are copied through unchanged; for example, "é" goes in as two UTF-8 bytes and can
-		/// come back as two characters.
+		/// decoded as UTF-8, as they go in, so "é" comes back as one character.
 		/// </summary>
 		public static string remove_char( string _lpSOURCEstring , char _delim ) {
 			byte[] myARRAYsrc;
@@ -286,7 +286,7 @@ namespace GarmeLio {
 			if(myLEN < 1) return null;
 			// The length comes from the native return, and GetString throws
 			// ArgumentOutOfRangeException if it exceeds 256.
-			myRETval = System.Text.Encoding.Default.GetString(myARRAYdst,0,myLEN);
+			myRETval = System.Text.Encoding.UTF8.GetString(myARRAYdst,0,myLEN);
 			return myRETval;
 		}
 
@@ -330,7 +330,7 @@ namespace GarmeLio {
 		}
 
 		/// <summary>
-		/// Same contract as remove_char: a 256-byte buffer, null for a length below 1, and ANSI
+		/// Same contract as remove_char: a 256-byte buffer, null for a length below 1, and UTF-8
 		/// decoding of the name part.
 		/// </summary>
 		public static string split_name( string _lpSOURCEstring , char _delim ) {
@@ -343,7 +343,7 @@ namespace GarmeLio {
 			//  split off the name
 			myLEN = tsend_import_split_name(myARRAYsrc,myARRAYdst,_delim);
 			if(myLEN < 1) return null;
-			myRETval = System.Text.Encoding.Default.GetString(myARRAYdst,0,myLEN);
+			myRETval = System.Text.Encoding.UTF8.GetString(myARRAYdst,0,myLEN);
 			return myRETval;
 		}
 
@@ -361,7 +361,7 @@ namespace GarmeLio {
 			//  split off the value
 			myLEN = tsend_import_split_value(myARRAYsrc,myARRAYdst,_delim);
 			if(myLEN < 1) return null;
-			myRETval = System.Text.Encoding.Default.GetString(myARRAYdst,0,myLEN);
+			myRETval = System.Text.Encoding.UTF8.GetString(myARRAYdst,0,myLEN);
 			return myRETval;
 		}
 
@@ -429,7 +429,7 @@ namespace GarmeLio {
 
 		/// <summary>
 		/// The index is passed through unchecked. A length below 1 gives null, and the name is
-		/// decoded from at most 256 bytes with the ANSI code page.
+		/// decoded from at most 256 bytes as UTF-8.
 		/// </summary>
 		public static string get_tag( Int32 _theLISTindex ) {
 			byte[] myARRAY=new byte[256];
@@ -440,7 +440,7 @@ namespace GarmeLio {
 			myLEN = tsend_import_service_get_tag(_theLISTindex,myARRAY);
 			if(myLEN < 1) return null;
 
-			myRETval = System.Text.Encoding.Default.GetString(myARRAY,0,myLEN);
+			myRETval = System.Text.Encoding.UTF8.GetString(myARRAY,0,myLEN);
 
 			return myRETval;
 		}

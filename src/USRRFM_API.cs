@@ -90,13 +90,15 @@ namespace GarmeLio
 
 
         /// <summary>
-        /// Encodes the string as UTF-8. The result holds only the encoded bytes, with no trailing
-        /// zero added.
+        /// Encodes the string as UTF-8. The result holds the encoded bytes and a terminating zero
+        /// for the native C string.
         /// </summary>
         static public byte[] StrToByteArray(string str)
         {
             System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
-            return encoding.GetBytes(str);
+            byte[] myBYTES = new byte[encoding.GetByteCount(str) + 1];
+            encoding.GetBytes(str, 0, str.Length, myBYTES, 0);
+            return myBYTES;
         }
 
         static public void set_log_debug(bool _b)

@@ -13,7 +13,8 @@
 #define TSIL_TEXT 4096                  /* text buffers of the wrappers */
 #define TSIL_NAME 256                   /* CVT, TSEND and TSEND_IMPORT name buffers */
 
-/* text: strings arrive with no terminating zero; copies go out bounded by the caller's buffer */
+/* text: strings arrive as C strings, read no further than a call's length or the buffer;
+ * copies go out bounded by the caller's buffer */
 void tsil_cstr(char *dst, int dstsize, const void *src, int maxlen);
 int tsil_copy_out(void *dst, int dstsize, const char *src);
 void tsil_log(const char *tag, const char *severity, const char *text);
