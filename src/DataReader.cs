@@ -157,8 +157,7 @@ namespace GarmeLio
 				// and then discarded.
 				numRET = theMCASTsocket.ReceiveFrom(_lpBYTEarray, ref server);	// FROM
 			}
-			catch (Exception err) {
-				string errText = err.ToString();
+			catch (Exception) {
 				bret = false;
 			}
 

@@ -211,8 +211,7 @@ namespace GarmeLio {
         /// </summary>
         public static int write_int32_array(int _theSHMEMoffset, int _numARRAYitems, int[] _lpINT32array) 
         { 
-            int n_int32 = tsil_shmem_api_write_int32_array(_theSHMEMoffset, _numARRAYitems, _lpINT32array);
-            return n_int32;
+            return tsil_shmem_api_write_int32_array(_theSHMEMoffset, _numARRAYitems, _lpINT32array);
         }
 
         /// <summary>
@@ -221,8 +220,7 @@ namespace GarmeLio {
         /// </summary>
         public static int read_int32_array(int _theSHMEMoffset, int _numARRAYitems, int[] _lpINT32array) 
         {
-            int n_int32 = tsil_shmem_api_read_int32_array(_theSHMEMoffset, _numARRAYitems, _lpINT32array);
-            return n_int32;
+            return tsil_shmem_api_read_int32_array(_theSHMEMoffset, _numARRAYitems, _lpINT32array);
         }
 
         /// <summary>
@@ -231,14 +229,12 @@ namespace GarmeLio {
         /// </summary>
         public static int write_real4_array(int _theSHMEMoffset, int _numARRAYitems, float[] _lpREAL4array) 
         {
-            int n_real4 = tsil_shmem_api_write_real4_array(_theSHMEMoffset, _numARRAYitems, _lpREAL4array);
-            return n_real4;
+            return tsil_shmem_api_write_real4_array(_theSHMEMoffset, _numARRAYitems, _lpREAL4array);
         }
 
         public static int read_real4_array(int _theSHMEMoffset, int _numARRAYitems, float[] _lpREAL4array)
         {
-            int n_real4 = tsil_shmem_api_read_real4_array(_theSHMEMoffset, _numARRAYitems, _lpREAL4array);
-            return n_real4;
+            return tsil_shmem_api_read_real4_array(_theSHMEMoffset, _numARRAYitems, _lpREAL4array);
         }
 
         /// <summary>
@@ -248,8 +244,7 @@ namespace GarmeLio {
         public static int write_string(int _theSHMEMoffset, int _maxSTRINGlen, string _lpCHARstring)
         { 
             byte[] ptrCHARstring = StrToByteArray(_lpCHARstring);
-            int n_stringlength = tsil_shmem_api_write_string_type(_theSHMEMoffset, _maxSTRINGlen, ptrCHARstring);
-            return n_stringlength; 
+            return tsil_shmem_api_write_string_type(_theSHMEMoffset, _maxSTRINGlen, ptrCHARstring);
         }
 
         public static string read_string(int _theSHMEMoffset, int _maxSTRINGlen)

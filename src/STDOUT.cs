@@ -174,7 +174,7 @@ namespace GarmeLio {
 
         // Logical operations:
 
-        public static int is_open() { bool b = tsil_stdout_is_open(); if(b==true) return 1; else return 0; }
+        public static int is_open() { return tsil_stdout_is_open() ? 1 : 0; }
 
         // Attribute accessors:
 

@@ -310,9 +310,7 @@ namespace GarmeLio
         /// </summary>
         public static int client_active(int _theTSENDhndl)
         {
-            int returnVal = tsil_tsend_server_client_active(_theTSENDhndl);
-
-            return returnVal;
+            return tsil_tsend_server_client_active(_theTSENDhndl);
         }
 
         public static int setup_version(int _theTSENDhndl)
