@@ -177,13 +177,13 @@ namespace GarmeLio
         }
         public static int writer_set_node(string _lpWRITERnode)
         {
-            byte[] i=StrToByteArray(_lpWRITERnode);
-            return tsil_msglog_writer_set_node(i);
+            byte[] n=StrToByteArray(_lpWRITERnode);
+            return tsil_msglog_writer_set_node(n);
         }
         public static int writer_set_source(string _lpWRITERsource)
         {
-            byte[] i=StrToByteArray(_lpWRITERsource);
-            return tsil_msglog_writer_set_source(i);
+            byte[] s=StrToByteArray(_lpWRITERsource);
+            return tsil_msglog_writer_set_source(s);
         }
         public static int writer_set_return_mode(int _theRETURNmode)
         {

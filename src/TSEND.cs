@@ -80,7 +80,7 @@ namespace GarmeLio
         private static extern int tsil_tsend_server_set_das_status(int _theDASstatus);
 
         [DllImport("TSIL_TSEND_API.dll", EntryPoint = "tsil_tsend_server_set_last_point")]
-        private static extern int tsil_tsend_server_set_last_point(int _theDASTpoint);
+        private static extern int tsil_tsend_server_set_last_point(int _theLASTpoint);
 
         [DllImport("TSIL_TSEND_API.dll", EntryPoint = "tsil_tsend_server_client_active")]
         private static extern int tsil_tsend_server_client_active(int _theTSENDhndl);

@@ -396,7 +396,7 @@ namespace GarmeLio {
 		}
 		#endregion
 
-		#region INSTANCE_FUNCTIONS
+		#region SERVICE_FUNCTIONS
 		public static Int32 active_code() { return tsend_import_active_code(); }
 
 		public static Int32 create_service() { return tsend_import_service_create(); }
